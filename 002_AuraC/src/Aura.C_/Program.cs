@@ -56,7 +56,7 @@ internal static class Program
             System.Threading.Thread.Sleep(500);
             driver.Pause(true); System.Threading.Thread.Sleep(100); driver.Pause(false);
             driver.SetTempo(1.25);
-            driver.SetDrums(Aura.Embedded.AuraDrums.SetH, 65);
+            driver.SetDrums(Aura.Embedded.AuraDrums.Pcm, 65);
             driver.NoteOn(10, 36, 100);
             System.Threading.Thread.Sleep(100);
             driver.Stop();
@@ -65,7 +65,7 @@ internal static class Program
 
             if (simulate) {
                 ulong n1 = 0, n2 = 0, n3 = 0;
-                driver.GetSimulationStatistics(ref n1, ref n2, ref n3);
+                driver.GetSimulationStatistics(out n1, out n2, out n3);
                 if (n1 == 0 || n2 == 0 || n3 != 0) throw new Exception("Simulation invariant failed");
                 Console.WriteLine(
                     $"AURA_CSHARP_OK registers={n1} pcm={n2} flash={n3}");
