@@ -1,5 +1,4 @@
-// Stand-in for the Windows x64 host, used on Linux only: a .NET startup hook that makes Environment.OSVersion
-// answer Win32NT, so that AuraDriver's Windows guard lets the Linux build of AURA.Native run.
+// Stand-in for the Windows x64 host on Linux: Environment.OSVersion says Win32NT, so AuraDriver's guard passes.
 using System;
 using System.Reflection;
 
