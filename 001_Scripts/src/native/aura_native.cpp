@@ -147,7 +147,7 @@ void work(Handle* p) {
    size_t n=min<size_t>(128,p->preset.size()-p->sent), block=p->sent/128; if(n) send(p,string{'F',char(block>>8),char(block),char(n)}+p->preset.substr(p->sent,n));
    if((p->sent+=n)==p->preset.size() && online(p)) p->state=Connected;
   }
-  if(!online(p)){ p->playing=false; p->effect.clear(); continue; }
+  if(!online(p)) continue;
   if(!p->effect.empty() && (p->effectWait-=elapsed)<=0) {
    int v=voice(17); p->effectWait=0.06;
    if(p->effectStep<p->effect.size()){ reg(p,v+4,p->effect[p->effectStep++]); reg(p,v+5,p->kept[2]); } else { reg(p,v+5,0); p->effect.clear(); }

@@ -26,9 +26,9 @@ public class DriverTests
   d.Disconnect(); Assert.Equal(AuraState.Disconnected,d.State);
  }
  [Fact] public void PortThatCannotBeOpenedEndsInError() {
-  using var d=new AuraDriver(false); d.Connect("/dev/aura-missing"); WaitFor(()=>d.State==AuraState.Error);
-  Assert.Contains("/dev/aura-missing",d.LastError); Assert.Throws<AuraException>(()=>d.GetSimulationStatistics(out _,out _,out _));
+  using var d=new AuraDriver(false); d.Connect("/dev/aura-missing"); WaitFor(()=>d.State==AuraState.Error); Assert.Contains("/dev/aura-missing",d.LastError);
  }
+ [Fact] public void NoStatisticsWithoutSimulation() { using var d=new AuraDriver(false); Assert.Throws<AuraException>(()=>d.GetSimulationStatistics(out _,out _,out _)); }
  [Fact] public void LevelsTonesAndCcd() {
   using var d=Connected(); d.SetLevels(90,60,50); d.SetTone(16,2); d.LoadCcd(Data("PACKMENU.ccd"));
   Assert.Equal(5ul+3+4+3*4,Counts(d).registers);
