@@ -22,7 +22,7 @@ namespace Aura.Embedded
    [DllImport(Library,CallingConvention=Call)] internal static extern int aura_get_status(ulong h,[Out] byte[] b,int n);
    [DllImport(Library,CallingConvention=Call)] internal static extern int aura_get_firmware(ulong h,[Out] byte[] b,int n);
    [DllImport(Library,CallingConvention=Call)] internal static extern int aura_get_last_error(ulong h,[Out] byte[] b,int n);
-   [DllImport(Library,CallingConvention=Call)] internal static extern int aura_set_levels(ulong h,int a,int b,int c);
+   [DllImport(Library,CallingConvention=Call)] internal static extern int aura_set_levels(ulong h,int master,int music,int effects);
    [DllImport(Library,CallingConvention=Call)] internal static extern int aura_set_tone(ulong h,int ch,int wave,int duty,int volume,int pan);
    [DllImport(Library,CallingConvention=Call)] internal static extern int aura_load_ccd(ulong h,[MarshalAs(UnmanagedType.LPUTF8Str)] string p);
    [DllImport(Library,CallingConvention=Call)] internal static extern int aura_load_effects(ulong h,[MarshalAs(UnmanagedType.LPUTF8Str)] string p);
@@ -34,7 +34,7 @@ namespace Aura.Embedded
    [DllImport(Library,CallingConvention=Call)] internal static extern int aura_set_tempo(ulong h,double rate);
    [DllImport(Library,CallingConvention=Call)] internal static extern int aura_get_position(ulong h,out double seconds);
    [DllImport(Library,CallingConvention=Call)] internal static extern int aura_is_playing(ulong h);
-   [DllImport(Library,CallingConvention=Call)] internal static extern int aura_midi(ulong h,int status,int a,int b);
+   [DllImport(Library,CallingConvention=Call)] internal static extern int aura_midi(ulong h,int status,int data1,int data2);
    [DllImport(Library,CallingConvention=Call)] internal static extern int aura_note_on(ulong h,int channel,int note,int velocity);
    [DllImport(Library,CallingConvention=Call)] internal static extern int aura_note_off(ulong h,int channel,int note);
    [DllImport(Library,CallingConvention=Call)] internal static extern int aura_all_notes_off(ulong h);
