@@ -13,7 +13,7 @@ internal static class Program
             }
 
             // Find AURA sample data by walking up from the application directory
-            var dataDir = (string)null;
+            string dataDir = null;
             for (var dir = new DirectoryInfo(AppContext.BaseDirectory);
                  dir != null;
                  dir = dir.Parent)
@@ -64,11 +64,10 @@ internal static class Program
             System.Threading.Thread.Sleep(100);
 
             if (simulate) {
-                ulong n1 = 0, n2 = 0, n3 = 0;
-                driver.GetSimulationStatistics(out n1, out n2, out n3);
-                if (n1 == 0 || n2 == 0 || n3 != 0) throw new Exception("Simulation invariant failed");
+                driver.GetSimulationStatistics(out var registers, out var pcm, out var flash);
+                if (registers == 0 || pcm == 0 || flash != 0) throw new Exception("Simulation invariant failed");
                 Console.WriteLine(
-                    $"AURA_CSHARP_OK registers={n1} pcm={n2} flash={n3}");
+                    $"AURA_CSHARP_OK registers={registers} pcm={pcm} flash={flash}");
             }
             driver.Disconnect();
             return 0;
