@@ -11,7 +11,7 @@ public class DriverTests
  static void WaitFor(Func<bool> done) { for(int i=0; i<600 && !done(); i++) Thread.Sleep(5); Assert.True(done()); }
  static AuraDriver Connected() { var d=new AuraDriver(true); d.Connect("SIM"); WaitFor(()=>d.Connected); return d; }
  static (ulong registers,ulong pcm,ulong flash) Counts(AuraDriver d) { d.GetSimulationStatistics(out var r,out var p,out var f); return (r,p,f); }
- internal static string Root(string path)=>Path.GetFullPath("../../../../../../"+path,AppContext.BaseDirectory);
+ internal static string Root(string path)=>Path.GetFullPath("../../../../../"+path,AppContext.BaseDirectory);
  static string Data(string name)=>Root("01_Unityに入れる/Assets/StreamingAssets/AURA/"+name);
  static string Write(string text) { var path=Path.GetTempFileName(); File.WriteAllText(path,text); return path; }
 
